@@ -142,7 +142,7 @@ namespace UltraPerformance
             }
         }
 
-        public static List<(string name, double avg, double peak, string unit)> Export()
+        public static List<(string Name, double Avg, double Peak, string Unit)> Export()
         {
             var list = new List<(string, double, double, string)>();
             for (int i = 0; i < _counters.Count; i++)

@@ -89,7 +89,7 @@ public static partial class PlayerLoopProf
         _installed = false;
     }
 
-    public static List<(string name, int depth, double msPerFrame, double callsPerFrame)> Export(int frames)
+    public static List<(string Name, int Depth, double MsPerFrame, double CallsPerFrame)> Export(int frames)
     {
         var rows = new List<(string, int, double, double)>();
         for (int i = 0; i < _phases.Count; i++)

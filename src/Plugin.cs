@@ -195,6 +195,8 @@ namespace UltraPerformance
             var dt = Time.unscaledDeltaTime;
             Prof.FrameTick(dt);
             EngineStats.Sample();
+            // Without the player loop profile nothing else records the trace's rows.
+            if (!PlayerLoopProf.Installed) FrameTrace.Record();
 
             _sinceReport += dt;
             // Never reports more often than every half second, even if the interval is set lower.
@@ -204,8 +206,8 @@ namespace UltraPerformance
                 // With zero sampled frames the report is skipped, but the window is still reset.
                 if (Prof.Frames > 0)
                 {
-                    if (Cfg.LogReports.Value) Log.LogInfo("\n" + Prof.BuildReport(full: false));
-                    if (_overlay) _overlayText = Prof.BuildReport(full: true);
+                    if (Cfg.LogReports.Value) Log.LogInfo("\n" + Prof.BuildReport(compact: false));
+                    if (_overlay) _overlayText = Prof.BuildReport(compact: true);
                 }
                 ResetWindow();
             }
@@ -219,7 +221,7 @@ namespace UltraPerformance
                 Log.LogInfo($"overlay {(_overlay ? "on" : "off")}");
             }
             if (Input.GetKeyDown(Cfg.DumpKey.Value))
-                Log.LogInfo("\n" + Prof.BuildReport(full: false));
+                Log.LogInfo("\n" + Prof.BuildReport(compact: false));
 
             if (Input.GetKeyDown(Cfg.BatchAuditKey.Value))
             {

@@ -144,7 +144,7 @@ namespace UltraPerformance
         }
 
         // Same figures as BuildReport but as numbers.
-        public static List<(string name, double msPerFrame, double callsPerFrame, double usPerCall)> ExportTimers()
+        public static List<(string Name, double MsPerFrame, double CallsPerFrame, double UsPerCall)> ExportTimers()
         {
             // Dividing by at least 1 keeps an export taken before the first frame from dividing by
             // zero.
@@ -164,7 +164,7 @@ namespace UltraPerformance
             return rows;
         }
 
-        public static List<(string name, double perFrame)> ExportCounters()
+        public static List<(string Name, double PerFrame)> ExportCounters()
         {
             int frames = Math.Max(_frames, 1);
             var rows = new List<(string, double)>();
@@ -242,8 +242,8 @@ namespace UltraPerformance
                 }
             }
 
-            long cand = _counters[(int)C.CandidateSlotsWalked], pass = _counters[(int)C.AfterMaxDistance],
-                 pass2 = _counters[(int)C.AfterSequenceCull];
+            long cand = _counters[(int)C.CandidatesRaw], pass = _counters[(int)C.CandidatesAfterDistance],
+                 pass2 = _counters[(int)C.CandidatesAfterCull];
             // Both cut percentages use the walked count as the base, so the seq-cull figure is the
             // total cut and not the cut of that step alone.
             if (cand > 0)
@@ -254,10 +254,10 @@ namespace UltraPerformance
                                 cand / frames, pass / frames, 100.0 * (cand - pass) / cand,
                                 pass2 / frames, 100.0 * (cand - pass2) / cand);
             }
-            if (_counters[(int)C.IsObstructedCalls] > 0)
-                sb.AppendFormat("  obstruction tests: {0:F1}/f\n", (double)_counters[(int)C.IsObstructedCalls] / frames);
-            if (_counters[(int)C.SeeRaycasts] > 0)
-                sb.AppendFormat("  mannequin cling raycasts: {0:F1}/f\n", (double)_counters[(int)C.SeeRaycasts] / frames);
+            if (_counters[(int)C.ObstructionTests] > 0)
+                sb.AppendFormat("  obstruction tests: {0:F1}/f\n", (double)_counters[(int)C.ObstructionTests] / frames);
+            if (_counters[(int)C.ClingRays] > 0)
+                sb.AppendFormat("  mannequin cling raycasts: {0:F1}/f\n", (double)_counters[(int)C.ClingRays] / frames);
 
             if (!compact)
             {

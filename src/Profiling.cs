@@ -36,7 +36,7 @@ namespace UltraPerformance
         /// <summary>
         /// Kept last so its value equals the number of scopes above it.
         /// </summary>
-        COUNT
+        _Count
     }
 
     // Discrete event counts measured without a stopwatch.
@@ -53,6 +53,6 @@ namespace UltraPerformance
         /// <summary>
         /// Kept last so its value equals the number of counters above it.
         /// </summary>
-        COUNT
+        _Count
     }
 }

@@ -180,7 +180,7 @@ namespace UltraPerformance
             foreach (var kv in _slots) kv.Value.FrameTicks = 0;
         }
 
-        public static List<(string name, double msPerFrame, double callsPerFrame)> Export(int frames)
+        public static List<(string Name, double Ms, double Calls)> Export(int frames)
         {
             var rows = new List<(string, double, double)>();
             foreach (var kv in _slots)
