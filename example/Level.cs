@@ -43,8 +43,8 @@ namespace Example
             level.Enemies = level.gameObject.AddComponent<EnemyTracker>();
             level.gameObject.AddComponent<StatsManager>();
 
-            // Enemies of several ranks; the idol among them blesses one.
-            foreach (var (type, x) in new[] { (EnemyType.Filth, 4f), (EnemyType.Stray, 8f), (EnemyType.Drone, 12f), (EnemyType.Cerberus, 30f), (EnemyType.Idol, 2f) })
+            // Enemies of several ranks, and an idol that blesses one of them.
+            foreach (var (type, x) in new[] { (EnemyType.Filth, 4f), (EnemyType.Stray, 8f), (EnemyType.Drone, 12f), (EnemyType.Cerberus, 30f) })
             {
                 var eid = Spawn<EnemyIdentifier>(type.ToString(), new Vector3(x, 0f, 10f));
                 eid.enemyType = type;
@@ -72,7 +72,7 @@ namespace Example
             foreach (var c in candidates) level.Vision.targetsArray.Add(c);
             level.Targets.visions.Add(level.Vision);
 
-            level.Idol = level.Enemies.enemies[4].gameObject.AddComponent<Idol>();
+            level.Idol = Spawn<Idol>("Idol", new Vector3(2f, 0f, 10f));
             level.Idol.vision = level.Vision;
 
             // Portals near, middle and far from the main camera, two sequences through them.
@@ -126,6 +126,8 @@ namespace Example
         private void Update()
         {
             Targets.UpdateData();
+            TargetDataRef seen = default;
+            Vision.TrySee(default, ref seen);
             Idol.PickNewTarget(true);
             Scanner.Tick();
             Enemies.GetEnemiesOfType(EnemyType.Filth);
