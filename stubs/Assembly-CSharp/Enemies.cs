@@ -87,7 +87,7 @@ public class Idol : MonoBehaviour
 
     public void ChangeTarget(EnemyIdentifier newTarget) => target = newTarget;
 
-    /// <summary>Blesses the nearest enemy of the highest rank band, asking its vision once per candidate.</summary>
+    /// <summary>Blesses the nearest enemy of the highest rank band, asking its vision for every candidate in every band.</summary>
     public void PickNewTarget(bool ignoreIfAlreadyTargeting = true)
     {
         if (ignoreIfAlreadyTargeting && (target != null || overrideTarget != null)) return;
@@ -101,13 +101,12 @@ public class Idol : MonoBehaviour
             foreach (var e in enemies)
             {
                 if (e != target && (e.blessed || e.enemyType == EnemyType.Mandalore)) continue;
-                int r = tracker.GetEnemyRank(e);
-                if (r != rank && (r > 2 || rank != 2)) continue;
                 TargetDataRef seen = default;
                 float d = vision.TrySee(nearestQuery, ref seen)
                     ? Vector3.Distance(seen.position, transform.position)
                     : Vector3.Distance(MonoSingleton<PlayerTracker>.Instance.GetPlayer().position, e.transform.position);
-                if (d < closest) { closest = d; tempTarget = e; }
+                int r = tracker.GetEnemyRank(e);
+                if ((r == rank || (r <= 2 && rank == 2)) && d < closest) { closest = d; tempTarget = e; }
             }
             if (tempTarget != null) { ChangeTarget(tempTarget); return; }
         }

@@ -46,7 +46,7 @@ namespace ULTRAKILL.Enemy
             handle.Complete();
             if (counts[visionIndex] <= 0) return false;
             var tracker = MonoSingleton<TargetTracker>.Instance;
-            data = tracker.targets[targetsArray[startIndices[visionIndex]].index % tracker.targetCount];
+            data = tracker.targets[targetsArray[startIndices[visionIndex]].index % tracker.targets.Count];
             return true;
         }
     }

@@ -13,8 +13,8 @@ namespace UltraPerformance.Tests
 {
     /// <summary>
     /// The plug-in started once for the process, as example/ starts it, from a config file that a
-    /// user edited after an earlier start: profiler and its start-time diagnostics on, and a game
-    /// build id from another build.
+    /// user edited after an earlier start: profiler and its start-time diagnostics on, reports only
+    /// on demand, and a game build id from another build.
     /// </summary>
     public sealed class Host
     {
@@ -25,7 +25,7 @@ namespace UltraPerformance.Tests
         {
             Directory.CreateDirectory(ConfigDir);
             File.WriteAllText(Path.Combine(ConfigDir, "dralevia.ultraperformance.cfg"),
-                "[Compat]\nKnownGameBuild = 0123\n\n[Profiler]\nEnabled = true\nScriptSweep = true\nPlayerLoopProfile = true\n" +
+                "[Compat]\nKnownGameBuild = 0123\n\n[Profiler]\nEnabled = true\nReportInterval = 1000\nScriptSweep = true\nPlayerLoopProfile = true\n" +
                 "InstrumentCameraRender = true\nDumpAllCounters = true\n");
             Console.SetOut(Log);
             Program.Start(ConfigDir);

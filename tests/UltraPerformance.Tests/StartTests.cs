@@ -21,12 +21,12 @@ namespace UltraPerformance.Tests
         public void Edited_settings_take_effect_at_start_and_every_entry_is_written_back()
         {
             Assert.True(Cfg.Measure.Value);
-            Assert.True(Cfg.ScriptSweep.Value);
+            Assert.Equal(1000f, Cfg.ReportInterval.Value);
             Assert.Contains("player loop instrumented", Host.Since(0));
 
             string file = File.ReadAllText(ConfigFile);
             Assert.Contains("[Portal render]", file);
-            Assert.Contains("## Seconds between reports. Counters reset each report.\nReportInterval = 5", file);
+            Assert.Contains("## Seconds between reports. Counters reset each report.\nReportInterval = 1000\n", file);
             Assert.Contains("MaxVisionDistance = 120", file);
         }
 
