@@ -50,7 +50,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => other is null ? _destroyed : ReferenceEquals(this, other) && !_destroyed;
         public override int GetHashCode() => _id;
-        public override string ToString() => name;
     }
 
     public static class Resources

@@ -42,7 +42,7 @@ namespace Unity.Profiling
 
 namespace Unity.Profiling.LowLevel
 {
-    public enum ProfilerMarkerDataType { Int32 = 2, UInt32 = 3, Int64 = 4, UInt64 = 5, Float = 6, Double = 7, String16 = 9 }
+    public enum ProfilerMarkerDataType { Int32, UInt32, Int64, UInt64, Float, Double }
 }
 
 namespace Unity.Profiling.LowLevel.Unsafe

@@ -42,6 +42,14 @@ namespace UltraPerformance.Tests
             for (int i = 0; i < n; i++) Engine.Frame();
         }
 
+        /// <summary>Presses a key for one frame and returns what that frame logged.</summary>
+        public static string Press(KeyCode key)
+        {
+            int mark = Mark;
+            Frames(1, key);
+            return Since(mark);
+        }
+
         /// <summary>Clears the scene and builds the example's level, without its per-frame driver when asked.</summary>
         public static Level NewLevel(bool driven = false)
         {

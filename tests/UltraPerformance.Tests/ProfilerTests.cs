@@ -56,9 +56,7 @@ namespace UltraPerformance.Tests
         {
             Host.NewLevel(driven: true);
             Host.Frames(3);
-            int mark = Host.Mark;
-            Host.Frames(1, KeyCode.F11);
-            string log = Host.Since(mark);
+            string log = Host.Press(KeyCode.F11);
             Assert.Contains("  knobs: recursion=", log);
             Assert.Contains("  TargetTracker_UpdateData ", log);
             Assert.Contains("  player loop: ", log);
@@ -69,9 +67,7 @@ namespace UltraPerformance.Tests
         public void Batch_audit_key_logs_the_settings_and_the_renderers_sharing_meshes_and_materials()
         {
             Host.NewLevel();
-            int mark = Host.Mark;
-            Host.Frames(1, KeyCode.F2);
-            string log = Host.Since(mark);
+            string log = Host.Press(KeyCode.F2);
             Assert.Contains("PROJECT / QUALITY SETTINGS (live)", log);
             Assert.Contains("  renderers enabled            6\n", log);
             Assert.Contains("  distinct materials           2\n", log);
@@ -154,10 +150,9 @@ namespace UltraPerformance.Tests
         {
             string Press(KeyCode key)
             {
-                int mark = Host.Mark;
-                Host.Frames(1, key);
+                string log = Host.Press(key);
                 Assert.Equal(1, Prof.Frames);
-                return Host.Since(mark);
+                return log;
             }
 
             Assert.Contains("recursion=adaptive 3/1 @near>0.25", Press(KeyCode.F6));
@@ -205,9 +200,7 @@ namespace UltraPerformance.Tests
             Assert.Contains(phases, p => p.Name == "FixedUpdate" && p.Depth == 0 && p.CallsPerFrame == 1.0);
             Assert.Contains(phases, p => p.Name == "Update.ScriptRunBehaviourUpdate" && p.Depth == 1 && p.MsPerFrame > 0);
             Assert.Contains(phases, p => p.Name == "PostLateUpdate.FinishFrameRendering");
-            int mark = Host.Mark;
-            Host.Frames(1, KeyCode.F11);
-            Assert.Matches(@"  player loop: [\d.]+ ms/f across 9 phases", Host.Since(mark));
+            Assert.Matches(@"  player loop: [\d.]+ ms/f across 9 phases", Host.Press(KeyCode.F11));
         }
 
         [Fact]
@@ -231,10 +224,7 @@ namespace UltraPerformance.Tests
             var main = Assert.Single(CameraProf.Export(Prof.Frames));
             Assert.Equal("Main Camera", main.Name);
             Assert.Equal(1.0, main.CallsPerFrame);
-            int mark = Host.Mark;
-            Host.Frames(1, KeyCode.F11);
-            Assert.Contains("  cameras: ", Host.Since(mark));
-            Assert.Contains(" across 1 cameras", Host.Since(mark));
+            Assert.Matches(@"  cameras: [\d.]+ ms/f on the main thread across 1 cameras", Host.Press(KeyCode.F11));
         }
 
         [Fact]
@@ -249,9 +239,7 @@ namespace UltraPerformance.Tests
             var used = Assert.Single(EngineStats.Export(), c => c.Name == "GC Used Memory");
             Assert.True(used.Avg > 0 && used.Peak >= used.Avg);
             Assert.Equal("Bytes", used.Unit);
-            int mark = Host.Mark;
-            Host.Frames(1, KeyCode.F11);
-            Assert.Matches(@"    GC Used Memory +[\d.]+ [KM]?B \| [\d.]+ [KM]?B", Host.Since(mark));
+            Assert.Matches(@"    GC Used Memory +[\d.]+ [KM]?B \| [\d.]+ [KM]?B", Host.Press(KeyCode.F11));
         }
     }
 }
