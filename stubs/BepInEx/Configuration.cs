@@ -17,7 +17,12 @@ namespace BepInEx.Configuration
         public ConfigFile(string configPath, bool saveOnInit)
         {
             ConfigFilePath = configPath;
-            if (File.Exists(configPath))
+            // A missing file is created; an existing one is only rewritten once entries are bound.
+            if (!File.Exists(configPath))
+            {
+                if (saveOnInit) Save();
+            }
+            else
             {
                 string section = "";
                 foreach (var raw in File.ReadAllLines(configPath))
@@ -31,7 +36,6 @@ namespace BepInEx.Configuration
                     }
                 }
             }
-            if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }
