@@ -101,7 +101,7 @@ namespace UltraPerformance.Tests
             level.Vision.TrySee(default, ref seen);
         }
 
-        private static int[] Counted(Vision v) => Enumerable.Range(0, v.counts[0]).Select(i => v.targetsArray[i].index).ToArray();
+        private static int[] StillCounted(Vision v) => Enumerable.Range(0, v.counts[0]).Select(i => v.targetsArray[i].index).ToArray();
 
         [Fact]
         public void Vision_candidates_are_cut_by_distance_and_by_culled_sequence_in_order()
@@ -111,12 +111,12 @@ namespace UltraPerformance.Tests
             using (Host.Set(Cfg.CullByMaxDistance, true))
             using (Host.Set(Cfg.MaxVisionDistance, 100f))
                 LookOnce(level);
-            Assert.Equal(new[] { 0, 4, 1, 5 }, Counted(vision));
+            Assert.Equal(new[] { 0, 4, 1, 5 }, StillCounted(vision));
 
             vision.counts[0] = 8;
             using (Host.Set(Cfg.CullCulledSequences, true))
                 LookOnce(level);
-            Assert.Equal(new[] { 0, 1, 2, 3 }, Counted(vision));
+            Assert.Equal(new[] { 0, 1, 2, 3 }, StillCounted(vision));
         }
 
         [Fact]
