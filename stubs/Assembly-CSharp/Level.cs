@@ -156,7 +156,13 @@ namespace ULTRAKILL.Portal
             }
         }
 
-        public void Render() { }
+        /// <summary>Renders the camera it sits on once for each pass.</summary>
+        public void Render()
+        {
+            var camera = GetComponent<Camera>();
+            for (int i = 0; i < renderDatas.Length; i++) camera.Render();
+        }
+
         public void DepthPrepass() { }
         public void UpdatePortalLights() { }
     }

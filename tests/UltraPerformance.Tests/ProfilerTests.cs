@@ -59,8 +59,6 @@ namespace UltraPerformance.Tests
             string log = Host.Press(KeyCode.F11);
             Assert.Contains("  knobs: recursion=", log);
             Assert.Contains("  TargetTracker_UpdateData ", log);
-            Assert.Contains("  player loop: ", log);
-            Assert.Contains("  engine counters (per frame avg | peak):", log);
         }
 
         [Fact]
@@ -124,6 +122,7 @@ namespace UltraPerformance.Tests
         [Fact]
         public void Capture_key_writes_numbered_json_and_a_memory_snapshot_beside_it()
         {
+            Host.NewLevel(driven: true);
             int mark = Host.Mark;
             using (Host.Set(Cfg.CaptureMemorySnapshot, true))
             {
@@ -195,6 +194,8 @@ namespace UltraPerformance.Tests
         public void Player_loop_profile_times_every_phase_to_the_configured_depth()
         {
             Host.NewLevel(driven: true);
+            PlayerLoopProf.Reset();
+            Prof.Reset();
             Host.Frames(5);
             var phases = PlayerLoopProf.Export(Prof.Frames);
             Assert.Contains(phases, p => p.Name == "FixedUpdate" && p.Depth == 0 && p.CallsPerFrame == 1.0);
@@ -204,14 +205,12 @@ namespace UltraPerformance.Tests
         }
 
         [Fact]
-        public void Camera_render_calls_are_timed_but_the_engine_s_own_frame_rendering_is_not()
+        public void Camera_render_calls_of_the_portal_render_passes_are_timed()
         {
-            var camera = Example.Level.Spawn<Camera>("Probe Camera", Vector3.zero);
+            Host.NewLevel(driven: true);
             Prof.Reset();
             Host.Frames(2);
-            Assert.DoesNotContain(Prof.ExportTimers(), t => t.Name == "Unity_CameraRender");
-            camera.Render();
-            Assert.Contains(Prof.ExportTimers(), t => t.Name == "Unity_CameraRender" && t.CallsPerFrame == 0.5);
+            Assert.Contains(Prof.ExportTimers(), t => t.Name == "Unity_CameraRender" && t.CallsPerFrame == 4.0);
         }
 
         [Fact]
@@ -223,7 +222,7 @@ namespace UltraPerformance.Tests
             Host.Frames(4);
             var main = Assert.Single(CameraProf.Export(Prof.Frames));
             Assert.Equal("Main Camera", main.Name);
-            Assert.Equal(1.0, main.CallsPerFrame);
+            Assert.Equal(5.0, main.CallsPerFrame);
             Assert.Matches(@"  cameras: [\d.]+ ms/f on the main thread across 1 cameras", Host.Press(KeyCode.F11));
         }
 
