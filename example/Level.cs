@@ -98,6 +98,17 @@ namespace Example
             level.Mannequin.rb = level.Mannequin.gameObject.AddComponent<Rigidbody>();
             level.Mannequin.col = level.Mannequin.gameObject.AddComponent<BoxCollider>();
 
+            // An out-of-bounds blocker around the player with a safe-zone box beside them, listed
+            // as FraudTweaks lists a level's blockers when it loads.
+            var blocker = new GameObject("OopsBlocker");
+            Spawn<BoxCollider>("Safe zone", new Vector3(3f, 0f, -5f)).transform.parent = blocker.transform;
+            FraudTweaks.FraudTweaks.OutofboundsList.Clear();
+            FraudTweaks.FraudTweaks.OutofboundsParents.Clear();
+            FraudTweaks.FraudTweaks.OutofboundsActive.Clear();
+            FraudTweaks.FraudTweaks.OutofboundsList.Add(new Bounds(level.Player.transform.position, new Vector3(10f, 10f, 10f)));
+            FraudTweaks.FraudTweaks.OutofboundsParents.Add(blocker.transform);
+            FraudTweaks.FraudTweaks.OutofboundsActive[blocker] = true;
+
             // A fade without its sources and an explosion without its collider.
             Spawn<FadeOut>("Music fade", Vector3.zero);
             Spawn<Explosion>("Explosion", new Vector3(5f, 0f, 5f));

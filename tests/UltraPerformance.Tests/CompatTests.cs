@@ -1,4 +1,3 @@
-using System.Linq;
 using Example;
 using HarmonyLib;
 using UnityEngine;
@@ -31,34 +30,19 @@ namespace UltraPerformance.Tests
             Assert.DoesNotContain(prefixes, p => p.PatchMethod.Name == "BoundsRunner");
 
             var level = Host.NewLevel();
-            var blocker = new GameObject("OopsBlocker");
-            var safeZone = Level.Spawn<BoxCollider>("Safe zone", level.Player.transform.position);
-            safeZone.transform.parent = blocker.transform;
-            safeZone.size = new Vector3(3f, 3f, 3f);
-            try
-            {
-                Mod.OutofboundsList.Add(new Bounds(level.Player.transform.position, new Vector3(10f, 10f, 10f)));
-                Mod.OutofboundsParents.Add(blocker.transform);
-                Mod.OutofboundsActive[blocker] = true;
-                int mark = Host.Mark;
-                StatsManager.Instance.Update();
-                Assert.False(blocker.activeSelf);
-                Assert.Contains("compat: FraudTweaks is tracking 1 OopsBlockers in this level.", Host.Since(mark));
+            var blocker = Mod.OutofboundsParents[0].gameObject;
+            StatsManager.Instance.Update();
+            Assert.True(blocker.activeSelf);
+            Assert.Contains("compat: FraudTweaks is tracking 1 OopsBlockers in this level.", Host.Since(0));
 
-                Object.Destroy(safeZone.gameObject);
-                StatsManager.Instance.Update();
-                Assert.True(blocker.activeSelf);
+            Level.Spawn<BoxCollider>("Cover", level.Player.transform.position).transform.parent = blocker.transform;
+            StatsManager.Instance.Update();
+            Assert.False(blocker.activeSelf);
 
-                level.Player.transform.position = new Vector3(50f, 0f, 0f);
-                StatsManager.Instance.Update();
-                Assert.False(blocker.activeSelf);
-            }
-            finally
-            {
-                Mod.OutofboundsList.Clear();
-                Mod.OutofboundsParents.Clear();
-                Mod.OutofboundsActive.Clear();
-            }
+            blocker.SetActive(true);
+            level.Player.transform.position = new Vector3(50f, 0f, 0f);
+            StatsManager.Instance.Update();
+            Assert.False(blocker.activeSelf);
         }
     }
 }
