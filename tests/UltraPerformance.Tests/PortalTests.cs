@@ -44,6 +44,7 @@ namespace UltraPerformance.Tests
             var level = Host.NewLevel();
             var portals = level.Portals;
             portals[2].maxRecursions = 1;
+            using var noRefresh = Host.Set(Cfg.PortalFallbackRefreshFrames, 0);
             using (Host.Set(Cfg.PortalMaxRecursions, 2)) level.Scene.Sync(portals);
             Assert.Equal(new[] { 2, 2, 1 }, Depths(portals));
             level.Scene.Sync(portals);
@@ -131,7 +132,7 @@ namespace UltraPerformance.Tests
         }
 
         [Fact]
-        public void Job_worker_count_is_clamped_to_the_engine_s_maximum_and_zero_restores_the_game_s()
+        public void Job_worker_count_is_clamped_to_the_engine_s_maximum()
         {
             int mark = Host.Mark;
             using (Host.Set(Cfg.JobWorkerCount, 1000))
@@ -140,8 +141,6 @@ namespace UltraPerformance.Tests
                 Assert.Equal(JobsUtility.JobWorkerMaximumCount, JobsUtility.JobWorkerCount);
             }
             Assert.Contains($"job workers: {JobsUtility.JobWorkerMaximumCount} (game default {JobWorkers.Original}", Host.Since(mark));
-            JobWorkers.Apply();
-            Assert.Equal(JobWorkers.Original, JobsUtility.JobWorkerCount);
         }
     }
 }

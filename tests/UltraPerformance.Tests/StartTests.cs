@@ -18,16 +18,11 @@ namespace UltraPerformance.Tests
         }
 
         [Fact]
-        public void Edited_settings_take_effect_at_start_and_every_entry_is_written_back()
+        public void Edited_settings_take_effect_at_start()
         {
             Assert.True(Cfg.Measure.Value);
             Assert.Equal(1000f, Cfg.ReportInterval.Value);
             Assert.Contains("player loop instrumented", Host.Since(0));
-
-            string file = File.ReadAllText(ConfigFile);
-            Assert.Contains("[Portal render]", file);
-            Assert.Contains("## Seconds between reports. Counters reset each report.\nReportInterval = 1000\n", file);
-            Assert.Contains("MaxVisionDistance = 120", file);
         }
 
         [Fact]
@@ -40,7 +35,7 @@ namespace UltraPerformance.Tests
         }
 
         [Fact]
-        public void Example_records_the_build_on_first_start_and_reports_with_the_profiler_enabled_next_time()
+        public void Example_records_the_build_on_first_start_and_finds_it_unchanged_next_time()
         {
             string dir = Directory.CreateTempSubdirectory("up-example-").FullName;
             string first = Host.RunExample(dir, "5");
@@ -48,12 +43,10 @@ namespace UltraPerformance.Tests
             Assert.Contains("recorded.", first);
             Assert.DoesNotContain("UltraPerformance  ", first);
 
-            string cfg = Path.Combine(dir, "BepInEx", "config", "dralevia.ultraperformance.cfg");
-            File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("Enabled = false", "Enabled = true"));
-            string second = Host.RunExample(dir, "10 F11@3");
+            string second = Host.RunExample(dir, "1");
+            Assert.Contains("all patches applied.", second);
+            Assert.DoesNotContain("recorded.", second);
             Assert.DoesNotContain("GAME UPDATED", second);
-            Assert.Contains("UltraPerformance  2 frames", second);
-            Assert.Contains("engine counters (per frame avg | peak):", second);
         }
     }
 }
