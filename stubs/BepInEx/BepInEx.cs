@@ -13,16 +13,14 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version)
+        public BepInPlugin(string guid, string name, string version)
         {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = Version;
+            GUID = guid;
+            Name = name;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public static class Paths
@@ -37,7 +35,7 @@ namespace BepInEx
         {
             var info = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(info.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), true);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
         }
 
         protected ManualLogSource Logger { get; }

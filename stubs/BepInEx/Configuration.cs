@@ -14,14 +14,11 @@ namespace BepInEx.Configuration
         private readonly Dictionary<(string, string), string> _saved = new Dictionary<(string, string), string>();
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
             // A missing file is created; an existing one is only rewritten once entries are bound.
-            if (!File.Exists(configPath))
-            {
-                if (saveOnInit) Save();
-            }
+            if (!File.Exists(configPath)) Save();
             else
             {
                 string section = "";

@@ -9,7 +9,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, DontSave = 1, HideAndDontSave = 3 }
 
     public class Object
     {
@@ -48,7 +48,7 @@ namespace UnityEngine
             return aNull || bNull ? aNull && bNull : ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public override bool Equals(object other) => other is null ? _destroyed : ReferenceEquals(this, other) && !_destroyed;
+        public override bool Equals(object other) => other is null ? _destroyed : ReferenceEquals(this, other);
         public override int GetHashCode() => _id;
     }
 

@@ -29,10 +29,8 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point;
         public Vector3 normal;
         public float distance;
-        public Collider collider;
     }
 
     public static class Physics
@@ -78,7 +76,7 @@ namespace UnityEngine
                 }
                 if (axis < 0 || enter > exit || enter < 0f || enter > maxDistance || (found && enter >= hitInfo.distance)) continue;
                 var normal = new Vector3(axis == 0 ? -System.Math.Sign(dir.x) : 0, axis == 1 ? -System.Math.Sign(dir.y) : 0, axis == 2 ? -System.Math.Sign(dir.z) : 0);
-                hitInfo = new RaycastHit { point = origin + dir * enter, normal = normal, distance = enter, collider = box };
+                hitInfo = new RaycastHit { normal = normal, distance = enter };
                 found = true;
             }
             return found;
