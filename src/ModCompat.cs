@@ -146,7 +146,8 @@ internal static class FraudTweaksBounds
             if (inside)
             {
                 // Fills the reused list in place, so no array is allocated per blocker per frame.
-                t.GetComponentsInChildren(false, _cols);
+                // Inactive boxes count too: hiding the blocker deactivates the boxes under it.
+                t.GetComponentsInChildren(true, _cols);
                 for (int j = 0; j < _cols.Count; j++)
                 {
                     var cb  = _cols[j].bounds;

@@ -38,6 +38,8 @@ namespace UltraPerformance.Tests
             Level.Spawn<BoxCollider>("Cover", level.Player.transform.position).transform.parent = blocker.transform;
             StatsManager.Instance.Update();
             Assert.False(blocker.activeSelf);
+            StatsManager.Instance.Update();
+            Assert.False(blocker.activeSelf);
 
             blocker.SetActive(true);
             level.Player.transform.position = new Vector3(50f, 0f, 0f);
