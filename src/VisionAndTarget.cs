@@ -90,8 +90,9 @@ namespace UltraPerformance
                         int key = p.GetInstanceID();
                         if (!_originalRecursions.ContainsKey(key))
                             _originalRecursions[key] = p.maxRecursions;
-                        // The cap only lowers depth; portals already below it are left alone.
-                        if (p.maxRecursions > cap) p.maxRecursions = cap;
+                        // Capped from the recorded original, so raising the cap raises the depth
+                        // again, but never above the original.
+                        p.maxRecursions = Math.Min(_originalRecursions[key], cap);
                     }
                     _clamped = true;
                     treatmentActive = true;

@@ -45,6 +45,7 @@ namespace UltraPerformance.Tests
             var portals = level.Portals;
             portals[2].maxRecursions = 1;
             using var noRefresh = Host.Set(Cfg.PortalFallbackRefreshFrames, 0);
+            using (Host.Set(Cfg.PortalMaxRecursions, 1)) level.Scene.Sync(portals);
             using (Host.Set(Cfg.PortalMaxRecursions, 2)) level.Scene.Sync(portals);
             Assert.Equal(new[] { 2, 2, 1 }, Depths(portals));
             level.Scene.Sync(portals);
