@@ -69,9 +69,9 @@ namespace UltraPerformance
             int bad = 0;
             foreach (var t in types)
             {
-                // Open generic types can't be patched as they are, and abstract types never run
-                // their own Update.
-                if (t is null || t.IsAbstract || t.IsGenericTypeDefinition) continue;
+                // Open generic types can't be patched as they are. Abstract types are kept: an
+                // Update written there runs for every subclass that inherits it.
+                if (t is null || t.IsGenericTypeDefinition) continue;
                 if (!typeof(MonoBehaviour).IsAssignableFrom(t)) continue;
 
                 foreach (var name in Methods)
