@@ -59,6 +59,7 @@ public static class FrameTrace
         // Record writes past it and throws.
         _data = new float[cells <= int.MaxValue ? _capacity * _stride : 1];
         _rows = 0;
+        _fixedStepsThisFrame = 0;
         _prevTimerTicks = new long[TimerCount];
         _prevPhaseTicks = new long[phases.Length];
         // Timers are cumulative, so each row stores the difference from the previous snapshot; the
