@@ -1,19 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using System.Text;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using Unity.Profiling;
 using Unity.Profiling.LowLevel;
 using Unity.Profiling.LowLevel.Unsafe;
-using UnityEngine;
-using UnityEngine.LowLevel;
-using UnityEngine.Rendering;
-using UnityEngine.SceneManagement;
-using Cursor = UnityEngine.Cursor;
-using Random = UnityEngine.Random;
 
 namespace UltraPerformance
 {

@@ -1,7 +1,4 @@
-using System;
 using System.IO;
-using BepInEx;
-using UnityEngine;
 
 namespace UltraPerformance;
 

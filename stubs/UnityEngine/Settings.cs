@@ -58,8 +58,4 @@ namespace UnityEngine
     {
         public static int targetFrameRate { get; set; } = -1;
     }
-
-    public static class Cursor { }
-
-    public static class Random { }
 }
