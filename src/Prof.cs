@@ -191,9 +191,9 @@ namespace UltraPerformance
             double perFrame = frames > 0 ? ms / frames : 0;
             // Share of the average frame: 1.5 ms/f against a 16 ms frame prints 9.4%.
             double pct = frameMs > 0 ? perFrame / frameMs * 100.0 : 0;
-            double calls_per_frame = frames > 0 ? (double)calls / frames : 0;
+            double callsPerFrame = frames > 0 ? (double)calls / frames : 0;
             return string.Format("  {0,-34} {1,8:F3} ms/f  {2,6:F1}%  {3,9:F1} calls/f  {4,8:F1} us/call",
-                                 name, perFrame, pct, calls_per_frame, calls > 0 ? ms / calls * 1000.0 : 0);
+                                 name, perFrame, pct, callsPerFrame, calls > 0 ? ms / calls * 1000.0 : 0);
         }
 
         // compact == true: just the portal hot paths, no camera/loop/script detail.
@@ -212,12 +212,11 @@ namespace UltraPerformance
             sb.Append("  ").Append(Plugin.KnobLine()).Append('\n');
 
             double passAvg = GaugePassSamples > 0 ? (double)GaugePassAccum / GaugePassSamples : 0;
-            // Despite its name, this holds ms per frame spent in Render; dividing it by the
-            // average passes gives ms per pass.
-            double rPerPass = _ticks[(int)T.PortalRender_Render] * TickToMs / frames;
+            // Dividing it by the average passes gives ms per pass.
+            double renderMsPerFrame = _ticks[(int)T.PortalRender_Render] * TickToMs / frames;
             sb.AppendFormat("  portal render: {0:F1} passes/f (peak {1})  onscreen {2} (peak {3})  renderPortals {4}  |  {5:F2} ms/f in Render = {6:F2} ms/pass\n",
                             passAvg, GaugePeakPasses, GaugeOnscreenPortals, GaugePeakOnscreenPortals, GaugeRenderPortals,
-                            rPerPass, passAvg > 0 ? rPerPass / passAvg : 0);
+                            renderMsPerFrame, passAvg > 0 ? renderMsPerFrame / passAvg : 0);
 
             if (!compact)
             {
@@ -241,8 +240,8 @@ namespace UltraPerformance
                 }
             }
 
-            long cand = _counters[(int)C.CandidatesRaw], pass = _counters[(int)C.CandidatesAfterDistance],
-                 pass2 = _counters[(int)C.CandidatesAfterCull];
+            long cand = _counters[(int)C.CandidatesRaw], afterDistance = _counters[(int)C.CandidatesAfterDistance],
+                 afterCull = _counters[(int)C.CandidatesAfterCull];
             // Both cut percentages use the walked count as the base, so the seq-cull figure is the
             // total cut and not the cut of that step alone.
             if (cand > 0)
@@ -250,8 +249,8 @@ namespace UltraPerformance
                 // Per-frame counts here use integer division, so a rate below one per frame prints
                 // as 0.
                 sb.AppendFormat("  candidate slots walked: {0}/f  ->  after maxDistance {1}/f ({2:F0}% cut)  ->  after seq-cull {3}/f ({4:F0}% cut)\n",
-                                cand / frames, pass / frames, 100.0 * (cand - pass) / cand,
-                                pass2 / frames, 100.0 * (cand - pass2) / cand);
+                                cand / frames, afterDistance / frames, 100.0 * (cand - afterDistance) / cand,
+                                afterCull / frames, 100.0 * (cand - afterCull) / cand);
             }
             if (_counters[(int)C.ObstructionTests] > 0)
                 sb.AppendFormat("  obstruction tests: {0:F1}/f\n", (double)_counters[(int)C.ObstructionTests] / frames);
