@@ -12,10 +12,10 @@ namespace UltraPerformance;
 public static class FrameTrace
 {
     /// <summary>
-    /// Must equal the number of T timers; Record reads exactly this many from Prof and Start names
-    /// this many columns.
+    /// The number of T timers; Record reads exactly this many from Prof and Start names this many
+    /// columns.
     /// </summary>
-    private const int TimerCount = 19;
+    private const int TimerCount = (int)T._Count;
 
     private static float[] _data;       // rows*stride, floats are plenty for these magnitudes
     private static string[] _columns;
@@ -83,8 +83,7 @@ public static class FrameTrace
         int c = 0;
         _data[o + c++] = Time.frameCount;
         _data[o + c++] = Time.unscaledDeltaTime * 1000f;
-        int timerCount = TimerCount;
-        for (int t = 0; t < timerCount; t++)
+        for (int t = 0; t < TimerCount; t++)
         {
             long now = Prof.TicksOf(t);
             long was = _prevTimerTicks[t];
