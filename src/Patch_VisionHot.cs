@@ -171,10 +171,10 @@ namespace UltraPerformance
                         // and the candidate's rank is 2 or lower, so low ranks all go into the
                         // last band.
                         if (enemyRank != i && (enemyRank > 2 || i != 2)) continue;
-                        float num = playerSeen ? playerSeenDistance : Vector3.Distance(playerTrackerPosition, enemyIdentifier.transform.position);
-                        if (num < closestDistance)
+                        float distance = playerSeen ? playerSeenDistance : Vector3.Distance(playerTrackerPosition, enemyIdentifier.transform.position);
+                        if (distance < closestDistance)
                         {
-                            closestDistance = num;
+                            closestDistance = distance;
                             idol.tempTarget = enemyIdentifier;
                             found = true;
                         }
