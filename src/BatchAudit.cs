@@ -111,10 +111,8 @@ public static class BatchAudit
             }
         }
 
-        int uniquePairs = 0;
-        // This equals groups.Count. Every key seen is counted, including pairs that appear only
-        // once.
-        foreach (var kvp in groups) uniquePairs++;
+        // Every key seen is counted, including pairs that appear only once.
+        int uniquePairs = groups.Count;
 
         sb.Append("BATCHING AUDIT\n");
         sb.AppendFormat("  renderers enabled            {0}\n", total);

@@ -205,7 +205,7 @@ namespace UltraPerformance
             {
                 Counter c = _counters[i];
                 if (c.Samples == 0) continue;
-                double avg = c.Accum / (double)c.Samples;
+                double avg = c.Accum / c.Samples;
                 // Counters that stayed at zero all window are left out to keep the report short.
                 if (avg == 0 && c.Peak == 0) continue;
                 sb.AppendFormat("    {0,-34} {1,12} | {2}\n", c.Name, Format(avg, c.Unit), Format(c.Peak, c.Unit));

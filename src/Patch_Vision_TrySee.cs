@@ -130,7 +130,7 @@ namespace UltraPerformance
                         // index 19 with 8 targets per sequence is sequence 2.
                         int seq = list[start + i].index / perSeq;
                         // Sequences outside the flag list count as not culled and are kept.
-                        if (seq < 0 || seq >= culled!.Count || !culled[seq])
+                        if (seq < 0 || seq >= culled.Count || !culled[seq])
                             afterBoth++;
                     }
                 }
@@ -155,7 +155,7 @@ namespace UltraPerformance
                 {
                     TargetIndexAndDistance cand = list[start + i];
                     int seq = cand.index / perSeq;
-                    if (seq >= 0 && seq < culled!.Count && culled[seq])
+                    if (seq >= 0 && seq < culled.Count && culled[seq])
                         continue;                      // drop
                     // k never exceeds i, so the write only overwrites slots already read.
                     if (k != i) list[start + k] = cand;

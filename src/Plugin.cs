@@ -432,21 +432,20 @@ namespace UltraPerformance
             if (p.shape is ULTRAKILL.Portal.Geometry.PlaneShape ps && ps.height > 0f && ps.width > 0f)
                 aspect = ps.width / ps.height;
 
-            int w = size;
             // Height follows the portal's aspect and width stays at size. Example: size 512 on a 4
             // by 2 plane gives aspect 2, so 512 by 256.
             int h = Mathf.Clamp(Mathf.RoundToInt(size / aspect), 16, 4096);
 
             if (p.fakeEnterTex == null)
             {
-                var tEnter = new RenderTexture(w, h, 0, RenderTextureFormat.ARGB32);
+                var tEnter = new RenderTexture(size, h, 0, RenderTextureFormat.ARGB32);
                 tEnter.name = "UltraPerformance fake enter";
                 p.fakeEnterTex = tEnter;
                 _owned.Add((p, p.fakeEnterTex));
             }
             if (p.fakeExitTex == null)
             {
-                var tExit = new RenderTexture(w, h, 0, RenderTextureFormat.ARGB32);
+                var tExit = new RenderTexture(size, h, 0, RenderTextureFormat.ARGB32);
                 tExit.name = "UltraPerformance fake exit";
                 p.fakeExitTex = tExit;
                 _owned.Add((p, p.fakeExitTex));
