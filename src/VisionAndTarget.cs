@@ -98,7 +98,7 @@ namespace UltraPerformance
                 }
             }
 
-            // Graceful fallback for large non-portal geometry
+            // Snapshot fallback for portals held below their own depth
             PortalFallback.Apply(portals, treatmentActive);
             // BoostOne is given the recorded originals and only runs while a cap or adaptive depth
             // is active.
