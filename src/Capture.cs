@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Text;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using MStats = Unity.Profiling.Memory.MemoryProfiler;
+using Unity.Profiling.Memory;
 
 namespace UltraPerformance;
 
@@ -184,8 +184,7 @@ public static class Capture
             string path = Paths.Join(directory, string.Format(Inv, "capture-{0:000}.snap", Math.Max(_seq - 1, 0)));
             // The snapshot finishes asynchronously. An exception thrown while starting it is
             // caught below and logged, and done is not called on that path.
-            MStats.TakeSnapshot(path, (p, ok) => done(p, ok), Unity.Profiling.Memory.CaptureFlags.ManagedObjects |
-                                                      Unity.Profiling.Memory.CaptureFlags.NativeObjects);
+            MemoryProfiler.TakeSnapshot(path, (p, ok) => done(p, ok), CaptureFlags.ManagedObjects | CaptureFlags.NativeObjects);
         }
         catch (Exception e) { Plugin.Log.LogWarning("memory snapshot failed: " + e.Message); }
     }
